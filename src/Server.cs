@@ -129,6 +129,7 @@ namespace TCP
         {
             // Exits on a Receive exception, on a zero-length read (peer closed), or once Close
             // clears bRecv.
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             while (bRecv)
             {
                 //接收数据
@@ -138,8 +139,7 @@ namespace TCP
                 try
                 {
                     // Returns any number of bytes up to the 1 MiB buffer, so one message may
-                    // arrive split or several may arrive together; a UTF-8 character cut at a
-                    // chunk edge decodes wrongly.
+                    // arrive split or several may arrive together.
                     length = m_clientsock.Receive(arrRecvMsg);
                 }
                 catch (Exception)
@@ -151,7 +151,8 @@ namespace TCP
                 if (length > 0)
                 {
                     //接收的数据
-                    String strMsg = Encoding.UTF8.GetString(arrRecvMsg, 0, length);
+                    char[] arrChars = new char[decoder.GetCharCount(arrRecvMsg, 0, length)];
+                    String strMsg = new String(arrChars, 0, decoder.GetChars(arrRecvMsg, 0, length, arrChars, 0));
                     if (RecvDele != null)
                         RecvDele(strMsg);
                 }
