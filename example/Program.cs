@@ -39,7 +39,7 @@ namespace Example
                 WaitFor(() => answers >= messages);
             }
             else
-                Console.WriteLine("not connected");
+                Console.WriteLine("not connected: " + client.ConnectError?.Message);
             client.Close();
             server.Close();
         }

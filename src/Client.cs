@@ -65,6 +65,11 @@ namespace TCP
         public bool IsConnected => isConnected;
 
         /// <summary>
+        /// The exception that ended the background connect, or null while none has.
+        /// </summary>
+        public Exception ConnectError { get; private set; }
+
+        /// <summary>
         /// 本机 端口
         /// </summary>
         String LocalPort;
@@ -97,7 +102,7 @@ namespace TCP
         public void ConnectServer()
         {
             // Parse errors surface here on the caller's thread; connect errors happen later on the
-            // background thread.
+            // background thread and are kept in ConnectError.
             IPEndPoint parEndPoint = new IPEndPoint(IPAddress.Parse(m_IpAddress), Convert.ToInt32(m_Port));
             Thread threadAccept = new Thread(new ParameterizedThreadStart(ConnectThread));
             threadAccept.IsBackground = true;
@@ -127,8 +132,9 @@ namespace TCP
                 bRun = true;
                 threadreceive.Start();
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                ConnectError = ex;
             }
         }
         #endregion

@@ -10,7 +10,7 @@ namespace TCP
 {
     /// <summary>
     /// Listens on one endpoint and keeps only the latest accepted peer; each accept starts a new
-    /// receive thread reading that shared client socket.
+    /// receive thread reading that peer's socket.
     /// </summary>
     public class Server
     {
@@ -105,14 +105,17 @@ namespace TCP
             // what ends it, by making Accept throw.
             while (bRun)
             {
-                // A second accept overwrites m_clientsock, so Send and any earlier receive thread
-                // then use the newer peer.
+                // A second accept overwrites m_clientsock, so Send then uses the newer peer; the
+                // earlier peer's socket is closed, which ends its receive thread.
+                Socket oldClientSock = m_clientsock;
                 m_clientsock = m_listensock.Accept();
+                if (oldClientSock != null)
+                    oldClientSock.Close();
                 IsConnected = true;
                 //接收数据线程
-                Thread recv = new Thread(new ThreadStart(Recv)) { IsBackground = true };
+                Thread recv = new Thread(new ParameterizedThreadStart(Recv)) { IsBackground = true };
                 bRecv = true;
-                recv.Start();
+                recv.Start(m_clientsock);
                 // Short pause before the next Accept call; it does not limit how many peers may
                 // connect.
                 Thread.Sleep(100);
@@ -125,10 +128,12 @@ namespace TCP
         /// <summary>
         /// 接收数据
         /// </summary>
-        public void Recv()
+        /// <param name="sender">该线程读取的远程连接Socket</param>
+        public void Recv(object sender)
         {
             // Exits on a Receive exception, on a zero-length read (peer closed), or once Close
-            // clears bRecv.
+            // clears bRecv; only the latest peer's thread clears IsConnected.
+            Socket sock = sender as Socket;
             Decoder decoder = Encoding.UTF8.GetDecoder();
             while (bRecv)
             {
@@ -140,11 +145,12 @@ namespace TCP
                 {
                     // Returns any number of bytes up to the 1 MiB buffer, so one message may
                     // arrive split or several may arrive together.
-                    length = m_clientsock.Receive(arrRecvMsg);
+                    length = sock.Receive(arrRecvMsg);
                 }
                 catch (Exception)
                 {
-                    IsConnected = false;
+                    if (sock == m_clientsock)
+                        IsConnected = false;
                     return;
                 }
                 //判断断开
@@ -158,7 +164,8 @@ namespace TCP
                 }
                 else
                 {
-                    IsConnected = false;
+                    if (sock == m_clientsock)
+                        IsConnected = false;
                     return;
                 }
                 // Close sets bRecv false, but this thread only notices after the blocking Receive
@@ -188,7 +195,7 @@ namespace TCP
         {
             bRun = false;
             bRecv = false;
-            if (IsConnected)
+            if (m_clientsock != null)
             {
                 // A 500 ms timeout lets queued outgoing data drain before the socket is released.
                 m_clientsock.Close(500);

@@ -198,13 +198,15 @@ namespace TCP.Tests
         }
 
         [Fact]
-        public void ConnectToNoListenerLeavesClientDisconnected()
+        public void ConnectToNoListenerReportsErrorAndLeavesClientDisconnected()
         {
             Client client = new Client("127.0.0.1", 39108, "39208");
             try
             {
                 client.ConnectServer();
-                Assert.False(WaitFor(() => client.IsConnected, 1000));
+                Assert.True(WaitFor(() => client.ConnectError != null));
+                Assert.IsType<SocketException>(client.ConnectError);
+                Assert.False(client.IsConnected);
             }
             finally
             {
@@ -230,6 +232,11 @@ namespace TCP.Tests
                 server.Send("to newest");
                 Assert.True(WaitFor(() => second.Text == "to newest" + Environment.NewLine), second.Text);
                 Assert.Equal("", first.Text);
+                // The older peer's receive thread must not read the newer socket or clear IsConnected.
+                older.Close();
+                newer.Send("after");
+                Assert.True(WaitFor(() => fromClients.Text.EndsWith("after" + Environment.NewLine)), fromClients.Text);
+                Assert.True(server.IsConnected);
             }
             finally
             {
