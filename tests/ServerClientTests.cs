@@ -232,7 +232,7 @@ namespace TCP.Tests
                 server.Send("to newest");
                 Assert.True(WaitFor(() => second.Text == "to newest" + Environment.NewLine), second.Text);
                 Assert.Equal("", first.Text);
-                // The older peer's receive thread must not read the newer socket or clear IsConnected.
+                // The older peer's receive thread must not clear IsConnected while the newer peer is connected.
                 older.Close();
                 newer.Send("after");
                 Assert.True(WaitFor(() => fromClients.Text.EndsWith("after" + Environment.NewLine)), fromClients.Text);
