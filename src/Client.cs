@@ -103,7 +103,7 @@ namespace TCP
         {
             // Parse errors surface here on the caller's thread; connect errors happen later on the
             // background thread and are kept in ConnectError.
-            IPEndPoint parEndPoint = new IPEndPoint(IPAddress.Parse(m_IpAddress), Convert.ToInt32(m_Port));
+            IPEndPoint parEndPoint = new IPEndPoint(IPAddress.Parse(m_IpAddress), m_Port);
             Thread threadAccept = new Thread(new ParameterizedThreadStart(ConnectThread));
             threadAccept.IsBackground = true;
             threadAccept.Start(parEndPoint);

@@ -82,7 +82,7 @@ namespace TCP
             // IPAddress.Parse throws FormatException on a malformed address, and Bind throws
             // SocketException if the port is in use, so construction fails before the worker
             // starts.
-            IPEndPoint parEndPoint = new IPEndPoint(IPAddress.Parse(address), Convert.ToInt32(port));
+            IPEndPoint parEndPoint = new IPEndPoint(IPAddress.Parse(address), port);
             //绑定IP
             m_listensock.Bind(parEndPoint);
             //开始监听
