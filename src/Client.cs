@@ -104,9 +104,9 @@ namespace TCP
             // Parse errors surface here on the caller's thread; connect errors happen later on the
             // background thread and are kept in ConnectError.
             IPEndPoint parEndPoint = new IPEndPoint(IPAddress.Parse(m_IpAddress), m_Port);
-            Thread threadAccept = new Thread(new ParameterizedThreadStart(ConnectThread));
-            threadAccept.IsBackground = true;
-            threadAccept.Start(parEndPoint);
+            Thread threadConnect = new Thread(new ParameterizedThreadStart(ConnectThread));
+            threadConnect.IsBackground = true;
+            threadConnect.Start(parEndPoint);
         }
         /// <summary>
         /// 连接
