@@ -16,7 +16,7 @@ namespace TCP
         /// <summary>
         /// 数据接收代理
         /// </summary>
-        public delegate void ClientRecvdelegate(byte[] str , int nLength);
+        public delegate void ClientRecvdelegate(byte[] buffer , int nLength);
         #endregion
         #region 事件
 
