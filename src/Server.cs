@@ -183,7 +183,7 @@ namespace TCP
         public void Send(String msg)
         {
             //网络数据发送
-            m_clientsock.Send(Encoding.UTF8.GetBytes(msg + System.Environment.NewLine));
+            m_clientsock.Send(Encoding.UTF8.GetBytes(msg + Environment.NewLine));
         }
         #endregion
 
